@@ -183,11 +183,11 @@ namespace check_w32tm
                 }
 
                 PerfData = null;
-                if (Offset >= crit | Offset <= checked(crit * -1000))
+                if (Offset >= crit | Offset <= checked(crit * -1))
                 {
                     ReturnCode = CRITICAL;
                 }
-                else if (Offset >= warn | Offset <= checked(warn * -1000))
+                else if (Offset >= warn | Offset <= checked(warn * -1))
                 {
                     ReturnCode = WARNING;
                 }

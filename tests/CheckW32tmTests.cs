@@ -39,6 +39,8 @@ namespace check_w32tm.Tests
         [InlineData(null, "", 0, "OK", "5;10", 0)]
         [InlineData("-7s", "", 7, "WARNING", "5;10", 1)]
         [InlineData("-12s", "", 12, "CRITICAL", "5;10", 2)]
+        [InlineData("+7s", "", -7, "WARNING", "5;10", 1)]
+        [InlineData("+12s", "", -12, "CRITICAL", "5;10", 2)]
         [InlineData("-7s", " warning=2 critical=6", 7, "CRITICAL", "2;6", 2)]
         [InlineData("-7s", " warning=8 critical=9", 7, "OK", "8;9", 0)]
         public void ComparesTheOffsetWithTheThresholds(string clock, string thresholds, double offset, string status, string perfThresholds, int exitCode)
