@@ -176,7 +176,7 @@ namespace check_w32tm
 
                 // Takes the first signed number with at least two integer digits and exactly seven
                 // decimals, e.g. "+00.0123456" gives 0.0123456 seconds.
-                Offset = Convert.ToDouble((Regex.Match(W32TM_Output, @"(\+|-)\d{2,}\.\d{7}").Value));
+                Offset = Convert.ToDouble(Regex.Match(W32TM_Output, @"(\+|-)\d{2,}\.\d{7}").Value);
                 if (debug)
                 {
                     Console.WriteLine("Offset: " + Conversions.ToString(Offset));
@@ -240,9 +240,8 @@ namespace check_w32tm
                 sr = p.StandardOutput;
                 // ReadToEnd blocks until the tool closes its output. If that takes longer than the
                 // time limit, the timer ends the run.
-                string temp = sr.ReadToEnd();
+                result = sr.ReadToEnd();
                 sr.Close();
-                result = temp;
             }
             catch (Exception ex)
             {
